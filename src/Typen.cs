@@ -13,7 +13,7 @@ namespace Textkorrektur {
         Abgebrochen,
         Fehler,
         KeineFehler,
-        Eingesetzt,
+        Uebernommen,
         Unbestaetigt,
         Vorschau,
     }
@@ -46,7 +46,7 @@ namespace Textkorrektur {
     }
 
     public enum Schnittstelle {
-        Anthropic,
+        Messages,
         Chat,
     }
 
