@@ -177,6 +177,7 @@ namespace Textkorrektur {
             try {
                 DataObject d = new DataObject();
                 d.SetData(DataFormats.UnicodeText, false, text);
+                d.SetData(DataFormats.Text, false, text);
                 Clipboard.SetDataObject(d, true, 10, 50);
                 return true;
             } catch (ExternalException) {
