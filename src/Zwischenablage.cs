@@ -98,11 +98,12 @@ namespace Textkorrektur {
             catch (ExternalException) { return s; }
             HashSet<string> vorhandene = new HashSet<string>(formate, StringComparer.OrdinalIgnoreCase);
             bool unicode = vorhandene.Contains(DataFormats.UnicodeText);
+            bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
             bool gemalt = vorhandene.Contains(DataFormats.Dib) || vorhandene.Contains("Format17");
             foreach (string name in formate) {
                 if (Auslassen.Contains(name)) continue;
-                // Text und OemText bildet Windows aus Unicode wieder
-                if (unicode && (name == DataFormats.Text || name == DataFormats.OemText)) continue;
+                // Text und OemText bildet Windows aus Unicode wieder; andere Systeme brauchen sie gesichert
+                if (unicode && windows && (name == DataFormats.Text || name == DataFormats.OemText)) continue;
                 // Bitmap bildet Windows aus dem DIB wieder
                 if (gemalt && name == DataFormats.Bitmap) continue;
                 object v;
