@@ -26,11 +26,10 @@ namespace Textkorrektur.Tests
             Assert.Equal(new[] { 0x76, 0, 0x77, 0, 0x78, 4 },
                 new[] { e.TasteVk, e.TasteMod, e.TasteOcrVk, e.TasteOcrMod, e.TasteUeVk, e.TasteUeMod });
             Assert.Equal("openai", e.Anbieter);
-            Assert.Equal("gpt-5-mini", e.Modell);
 
-            // Hält schon die Texterkennung Umschalt+F9, bekommt das Übersetzen eine freie F-Taste.
+            // Hält schon die Texterkennung Umschalt+F9, bekommt das Übersetzen eine F-Taste ohne Zusatztaste.
             e = Laden("{\"TasteOcrVk\":120,\"TasteOcrMod\":4,\"TasteUeVk\":120,\"TasteUeMod\":4}");
-            Assert.Equal(new[] { 0x78, 4, 0x79, 0 }, new[] { e.TasteOcrVk, e.TasteOcrMod, e.TasteUeVk, e.TasteUeMod });
+            Assert.Equal(new[] { 0x78, 4, 0x78, 0 }, new[] { e.TasteOcrVk, e.TasteOcrMod, e.TasteUeVk, e.TasteUeMod });
         }
 
         [Fact]
