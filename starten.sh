@@ -6,7 +6,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 PORT="${PORT:-8765}"
-SCHLUESSEL="${SCHLUESSEL:-test-schluessel}"
+SCHLUESSEL="${SCHLUESSEL-test-schluessel}"
 ORDNER="${ORDNER:-$HOME/.korrektur-linux}"
 bash stubs/user32/bauen.sh
 dotnet build -nologo -v q stubs/KiDienst/KiDienst.csproj
