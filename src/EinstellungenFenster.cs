@@ -795,6 +795,8 @@ namespace Textkorrektur
                 return;
             }
 
+            // Remembers the provider being tested, because the user can switch while it runs.
+            KiAnbieter stand = aktuell;
             // Disabled during the test so a second run cannot replace testAbbruch.
             Testen.Enabled = false;
             TestMelden("Prüfe die Verbindung …", Aussehen.Grau);
@@ -802,9 +804,10 @@ namespace Textkorrektur
             try
             {
                 // Mit den gerade eingetragenen Werten – ohne sie zu speichern.
-                Korrektur ergebnis = await Dienst.Pruefen(aktuell, adresse, schluessel, ModellName(),
+                Korrektur ergebnis = await Dienst.Pruefen(stand, adresse, schluessel, ModellName(),
                     Regeln.Text, TestText, testAbbruch.Token);
-                if (IsDisposed)
+                // Inzwischen die KI gewechselt? Das Ergebnis gehört nicht mehr zur Anzeige.
+                if (IsDisposed || !ReferenceEquals(stand, aktuell))
                 {
                     return;
                 }
@@ -816,7 +819,7 @@ namespace Textkorrektur
             }
             catch (KorrekturFehler e)
             {
-                if (!IsDisposed)
+                if (!IsDisposed && ReferenceEquals(stand, aktuell))
                 {
                     TestMelden("✕  " + e.Message, Aussehen.Fehler);
                 }

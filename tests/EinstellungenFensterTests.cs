@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -68,6 +69,33 @@ namespace Textkorrektur.Tests
             Assert.Equal(new[] { DialogResult.None, DialogResult.None, DialogResult.None, DialogResult.None }, r);
             Assert.NotNull(probiert);
             Assert.False(File.Exists(Path.Combine(ordner, "einstellungen.json")));
+        }
+
+        [Fact]
+        public void TestergebnisNachAnbieterwechselBleibtVerborgen()
+        {
+            using (LokalerDienst d = new LokalerDienst())
+            using (ManualResetEventSlim weiter = new ManualResetEventSlim())
+            {
+                d.Antwort(a => { weiter.Wait(10000); return Tuple.Create(200, LokalerDienst.Chat("<korrektur>Test</korrektur>")); });
+                bool sichtbar = Oberflaeche.Ausfuehren(async () =>
+                {
+                    using (EinstellungenFenster f = new EinstellungenFenster(einst, tasten => 0))
+                    {
+                        f.Show();
+                        f.Anbieterwahl.SelectedIndex = 2;
+                        f.AdresseFeld.Text = d.Basis + "v1/chat/completions";
+                        f.Testen.PerformClick();
+                        // Während der Prüfung zurück zu Claude, das ohne Schlüssel nichts prüfen kann.
+                        f.Anbieterwahl.SelectedIndex = 0;
+                        weiter.Set();
+                        while (!f.Testen.Enabled) await Task.Delay(20);
+                        return f.TestErgebnis.Visible;
+                    }
+                });
+                Assert.Single(d.Anfragen);
+                Assert.False(sichtbar);
+            }
         }
     }
 }
