@@ -536,9 +536,10 @@ namespace Textkorrektur
             {
                 a = a.Replace("  ", " ");
             }
-            // The cut keeps laenge - 1 characters plus "…", so the result is at most laenge long.
-            // laenge must be at least 1 whenever the text is longer.
-            return a.Length <= laenge ? a : a.Substring(0, laenge - 1).TrimEnd() + "…";
+            // The cut keeps laenge - 1 characters plus "…", so the result is at most laenge long;
+            // one less where the cut would split a surrogate pair. laenge must be at least 1
+            // whenever the text is longer.
+            return a.Length <= laenge ? a : a.Substring(0, laenge > 1 && char.IsHighSurrogate(a[laenge - 2]) ? laenge - 2 : laenge - 1).TrimEnd() + "…";
         }
 
         /// <summary>
@@ -1087,9 +1088,10 @@ namespace Textkorrektur
             {
                 p--;
             }
-            while (p > 0 && Wortzeichen(t, p - 1))
+            // A letter outside the BMP is tested at its high surrogate and stepped over as a unit.
+            while (p > 0 && (Wortzeichen(t, p - 1) || p > 1 && char.IsSurrogatePair(t, p - 2) && Wortzeichen(t, p - 2)))
             {
-                p--;
+                p -= p > 1 && char.IsSurrogatePair(t, p - 2) ? 2 : 1;
             }
             return t.Substring(p);
         }
@@ -1103,7 +1105,7 @@ namespace Textkorrektur
             }
             while (p < t.Length && Wortzeichen(t, p))
             {
-                p++;
+                p += char.IsSurrogatePair(t, p) ? 2 : 1;
             }
             return t.Substring(0, p);
         }

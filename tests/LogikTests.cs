@@ -38,6 +38,9 @@ namespace Textkorrektur.Tests
             Assert.Equal("Hallo Welt  →  Hallo, Welt\nTset  →  Test", Ablauf.Liste(a, 6));
             Assert.Equal("Hallo Welt  →  Hallo, Welt\n… und 1 weitere", Ablauf.Liste(a, 1));
             Assert.Empty(Logik.Aenderungen(Logik.Unterschiede("gleich\n", "gleich\n")));
+            // Buchstaben außerhalb der BMP (zwei UTF-16-Zeichen) bleiben im Zusammenhang ganz.
+            Assert.Equal(new[] { "Ja \U0002000B → Ja, \U0002000B" }, Logik.Aenderungen(Logik.Unterschiede("Ja \U0002000B nein", "Ja, \U0002000B nein")).Select(x => x.Alt + " → " + x.Neu));
+            Assert.Equal(new[] { "\U0002000B nein → \U0002000B, nein" }, Logik.Aenderungen(Logik.Unterschiede("\U0002000B nein", "\U0002000B, nein")).Select(x => x.Alt + " → " + x.Neu));
         }
 
         [Theory]
@@ -89,6 +92,7 @@ namespace Textkorrektur.Tests
         {
             Assert.Equal("eins zwei drei", Logik.Anriss(" eins\r\n\tzwei   drei ", 20));
             Assert.Equal("eins…", Logik.Anriss("eins zwei", 6));
+            Assert.Equal("ab…", Logik.Anriss("ab\U0001F600cd", 4));
         }
     }
 }
