@@ -131,8 +131,8 @@ namespace Textkorrektur {
         }
 
         /// <summary>
-        /// KeyPreview lets the form see Enter first. Suppressing the key keeps a focused Kopieren
-        /// or Verwerfen button from also acting on it.
+        /// KeyPreview lets the form see Enter where the focused control takes it as input.
+        /// Suppressing the key keeps that control from also acting on it.
         /// </summary>
         protected override void OnKeyDown(KeyEventArgs e) {
             if (e.KeyCode == Keys.Return && e.Modifiers == 0) {
@@ -142,6 +142,18 @@ namespace Textkorrektur {
                 return;
             }
             base.OnKeyDown(e);
+        }
+
+        /// <summary>
+        /// Elsewhere Enter comes here before any key event, and the form would click a focused
+        /// Kopieren or Verwerfen button with it, so Enter means Übernehmen here too.
+        /// </summary>
+        protected override bool ProcessDialogKey(Keys keyData) {
+            if (keyData == Keys.Return) {
+                Uebernehmen.PerformClick();
+                return true;
+            }
+            return base.ProcessDialogKey(keyData);
         }
 
         /// <summary>

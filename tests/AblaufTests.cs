@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
@@ -131,6 +132,27 @@ namespace Textkorrektur.Tests
             Assert.Contains("Übersetze den Text in diese Sprache: Englisch.", dienst.Anfragen[1]);
             Oberflaeche.Ausfuehren(() => { r.Item2.OffeneVorschau.Kopieren.PerformClick(); return Task.FromResult(0); });
             Assert.Equal("This is a test.", Xsel("--output", null));
+        }
+
+        [Fact]
+        public void EnterInDerVorschauUebernimmtAuchVonEinemKnopfAus()
+        {
+            string r = Oberflaeche.Ausfuehren(async () =>
+            {
+                string ereignis = null;
+                using (VorschauFenster v = new VorschauFenster(new List<Stueck> { new Stueck(StueckArt.Neu, "Test") }, 1, null, true))
+                {
+                    v.Uebernommen += (s, e) => ereignis = "Übernommen";
+                    v.Kopiert += (s, e) => ereignis = "Kopiert";
+                    v.Show();
+                    v.Kopieren.Focus();
+                    await Task.Delay(300);
+                    Process.Start("xdotool", "search --name Vorschau windowfocus --sync key Return").WaitForExit();
+                    for (int i = 0; i < 100 && ereignis == null; i++) await Task.Delay(20);
+                }
+                return ereignis;
+            });
+            Assert.Equal("Übernommen", r);
         }
     }
 }
