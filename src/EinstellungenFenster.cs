@@ -85,22 +85,6 @@ namespace Textkorrektur
         };
         private const string ZielAutomatisch = "Automatisch: Deutsch ↔ Englisch";
 
-        private const string StandardRegeln =
-            "Korrigiere Rechtschreibung, Tippfehler, Grammatik, Zeichensetzung "
-            + "sowie Groß- und Kleinschreibung.\n"
-            + "- Verbessere den Text außerdem: klarer, flüssiger und gut lesbar. "
-            + "Glätte holprige oder umständliche Sätze, vermeide Wortwiederholungen "
-            + "und streiche überflüssige Füllwörter.\n"
-            + "- Der Inhalt bleibt gleich: nichts hinzufügen, nichts weglassen, "
-            + "keine neuen Aussagen. Der Text bleibt etwa gleich lang, Ton und Stil "
-            + "bleiben die des Verfassers – locker bleibt locker, förmlich bleibt förmlich.\n"
-            + "- Behalte die Sprache des Textes bei und übersetze nicht. "
-            + "Deutsch nach der aktuellen amtlichen Rechtschreibung.\n"
-            + "- Lass Anrede (du/Sie), Namen, Fachbegriffe, Abkürzungen, Zahlen, "
-            + "Datumsangaben, Links, E-Mail-Adressen, Code und Platzhalter unverändert.\n"
-            + "- Behalte Zeilenumbrüche, Leerzeilen, Einrückungen, "
-            + "Aufzählungszeichen und Emojis genau bei.";
-
         public EinstellungenFenster(Einstellungen einst, Func<int[], int> tastenProbieren)
         {
             this.einst = einst;
@@ -240,7 +224,7 @@ namespace Textkorrektur
             Regeln.AcceptsReturn = true;
             // A multiline TextBox needs "\r\n" to show line breaks. Empty or whitespace-only rules
             // fall back to the default.
-            Regeln.Text = (string.IsNullOrWhiteSpace(einst.Regeln) ? StandardRegeln : einst.Regeln).Replace("\n", "\r\n");
+            Regeln.Text = (string.IsNullOrWhiteSpace(einst.Regeln) ? Logik.StandardRegeln : einst.Regeln).Replace("\n", "\r\n");
             Bausteine.DunkleLeisten(Regeln);
             Feldrahmen rahmen = new Feldrahmen(Regeln);
             rahmen.Height = Dpi.X(130);
@@ -251,21 +235,9 @@ namespace Textkorrektur
             vorlagen.WrapContents = false;
             vorlagen.Margin = new Padding(0, Dpi.X(2), 0, Dpi.X(2));
             LinkLabel ganze = Verweis("Vorgabe: korrigieren und verbessern",
-                delegate { Regeln.Text = StandardRegeln.Replace("\n", "\r\n"); });
-            LinkLabel nurFehler = Verweis("Nur Fehler korrigieren", delegate
-            {
-                Regeln.Text = (
-                    "Korrigiere Rechtschreibung, Tippfehler, Grammatik, Zeichensetzung "
-                    + "sowie Groß- und Kleinschreibung.\n"
-                    + "- Ändere nichts am Inhalt, an der Wortwahl, am Stil, am Satzbau "
-                    + "oder am Ton, solange es kein Fehler ist. Formuliere nichts um.\n"
-                    + "- Behalte die Sprache des Textes bei und übersetze nicht. "
-                    + "Deutsch nach der aktuellen amtlichen Rechtschreibung.\n"
-                    + "- Lass Anrede (du/Sie), Namen, Fachbegriffe, Abkürzungen, Zahlen, "
-                    + "Datumsangaben, Links, E-Mail-Adressen, Code und Platzhalter unverändert.\n"
-                    + "- Behalte Zeilenumbrüche, Leerzeilen, Einrückungen, "
-                    + "Aufzählungszeichen und Emojis genau bei.").Replace("\n", "\r\n");
-            });
+                delegate { Regeln.Text = Logik.StandardRegeln.Replace("\n", "\r\n"); });
+            LinkLabel nurFehler = Verweis("Nur Fehler korrigieren",
+                delegate { Regeln.Text = Logik.NurKorrigieren.Replace("\n", "\r\n"); });
             ganze.Margin = new Padding(0, 0, Dpi.X(16), 0);
             nurFehler.Margin = Padding.Empty;
             vorlagen.Controls.Add(ganze);
@@ -922,7 +894,7 @@ namespace Textkorrektur
                 string regeln = Logik.Einheitlich(Regeln.Text).Trim();
                 // Stored as null when empty or equal to the default, so the window offers
                 // StandardRegeln again next time.
-                einst.Regeln = regeln.Length == 0 || regeln == StandardRegeln
+                einst.Regeln = regeln.Length == 0 || regeln == Logik.StandardRegeln
                     ? null : regeln;
                 // If saving fails, the window stays open with all entries intact so the user can
                 // try again.
