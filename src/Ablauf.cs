@@ -128,10 +128,10 @@ namespace Textkorrektur
                 return Ausgang.KeinText;
             }
             // The limit applies to the whole selection, before it is split.
-            if (markiert.Length > 30000)
+            if (markiert.Length > Logik.MaxZeichen)
             {
                 hinweis.Zeigen(HinweisArt.Info, "Zu viel Text markiert",
-                    "Höchstens " + 30000.ToString("N0") + " Zeichen auf einmal, markiert sind " + markiert.Length.ToString("N0") + ".");
+                    "Höchstens " + Logik.MaxZeichen.ToString("N0") + " Zeichen auf einmal, markiert sind " + markiert.Length.ToString("N0") + ".");
                 return Ausgang.ZuLang;
             }
 

@@ -27,7 +27,7 @@ public static class Dienst
         c.Timeout = TimeSpan.FromSeconds(180);
         // Without this, a request with a body could first wait for a 100-continue reply.
         c.DefaultRequestHeaders.ExpectContinue = false;
-        c.DefaultRequestHeaders.UserAgent.ParseAdd("Korrektur/1.5.0");
+        c.DefaultRequestHeaders.UserAgent.ParseAdd("Korrektur/" + Logik.Version);
         return c;
     }
 

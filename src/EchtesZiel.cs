@@ -21,8 +21,8 @@ namespace Textkorrektur
         public bool Erhoeht(IntPtr fenster) { return Tastatur.Erhoeht(fenster); }
         public void AltMaskieren() { Tastatur.AltMaskieren(); }
         public Task<bool> TastenFrei(int ms) { return Tastatur.TastenFrei(ms); }
-        public bool Kopieren() { return Tastatur.StrgPlus(67); } // Taste C
-        public bool Einfuegen() { return Tastatur.StrgPlus(86); } // Taste V
+        public bool Kopieren() { return Tastatur.StrgPlus('C'); }
+        public bool Einfuegen() { return Tastatur.StrgPlus('V'); }
         public bool Holen(IntPtr fenster) { return Tastatur.Holen(fenster); }
     }
 }

@@ -21,11 +21,11 @@ namespace Textkorrektur
         {
             // JavaScriptSerializer builds through this constructor, so values missing from the
             // file keep these defaults.
-            Modell = "claude-haiku-4-5";
+            Modell = Dienst.StandardModell;
             // Die drei Tasten, jede auf einer eigenen Taste.
-            TasteVk = 0x76;     // F7
-            TasteOcrVk = 0x77;  // F8
-            TasteUeVk = 0x78;   // F9  -> Umschalt+F9 übersetzt
+            TasteVk = Tastatur.F7;
+            TasteOcrVk = Tastatur.F8;
+            TasteUeVk = Tastatur.F9;   // Umschalt+F9 übersetzt
             TasteUeMod = 0x0004;// Umschalt
         }
 
@@ -144,18 +144,18 @@ namespace Textkorrektur
             // Order matters: the main key is fixed first, OCR is then checked against it, and
             // translation against both. Otherwise a reset could land on a key that is still
             // changing.
-            if (Tastatur.Pruefen(e.TasteVk, e.TasteMod) != null) { e.TasteVk = 0x76; e.TasteMod = 0; }
+            if (Tastatur.Pruefen(e.TasteVk, e.TasteMod) != null) { e.TasteVk = Tastatur.F7; e.TasteMod = 0; }
             if (Tastatur.Pruefen(e.TasteOcrVk, e.TasteOcrMod) != null
                 || (e.TasteOcrVk == e.TasteVk && e.TasteOcrMod == e.TasteMod))
-            { e.TasteOcrVk = FreieTaste(0x77, e.TasteVk, e.TasteMod); e.TasteOcrMod = 0; }
+            { e.TasteOcrVk = FreieTaste(Tastatur.F8, e.TasteVk, e.TasteMod); e.TasteOcrMod = 0; }
             if (Tastatur.Pruefen(e.TasteUeVk, e.TasteUeMod) != null
                 || (e.TasteUeVk == e.TasteVk && e.TasteUeMod == e.TasteMod)
                 || (e.TasteUeVk == e.TasteOcrVk && e.TasteUeMod == e.TasteOcrMod))
             {
-                // Shift+F9 is restored only if neither other hotkey holds exactly 0x78 with
+                // Shift+F9 is restored only if neither other hotkey holds exactly F9 with
                 // modifier 4. Otherwise translation gets a free F-key without modifier.
-                var vorgabe = (0x78 != e.TasteVk || 4 != e.TasteMod) && (0x78 != e.TasteOcrVk || 4 != e.TasteOcrMod);
-                e.TasteUeVk = vorgabe ? 0x78 : FreieTaste(0x78, e.TasteVk, e.TasteMod, e.TasteOcrVk, e.TasteOcrMod);
+                var vorgabe = (Tastatur.F9 != e.TasteVk || 4 != e.TasteMod) && (Tastatur.F9 != e.TasteOcrVk || 4 != e.TasteOcrMod);
+                e.TasteUeVk = vorgabe ? Tastatur.F9 : FreieTaste(Tastatur.F9, e.TasteVk, e.TasteMod, e.TasteOcrVk, e.TasteOcrMod);
                 e.TasteUeMod = vorgabe ? 4 : 0;
             }
             e.Ordner = ordner;

@@ -13,7 +13,7 @@ namespace Textkorrektur
     {
         private const int WmClose = 0x0010;
         private const int WmHotkey = 0x0312;
-        private const int WmZeigen = 0x8001;                  // WM_APP + 1
+        internal const int WmZeigen = 0x8001;                 // WM_APP + 1
         /// <summary>Gehaltene Tasten wiederholen sich nicht, sonst bräche die zweite Meldung den Lauf ab.</summary>
         private const int ModOhneWiederholung = 0x4000;
 

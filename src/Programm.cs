@@ -88,7 +88,7 @@ namespace Textkorrektur
                         // front.
                         GetWindowThreadProcessId(hinterm, out uint kopiePid);
                         AllowSetForegroundWindow(kopiePid);
-                        PostMessage(hinterm, 0x8001, IntPtr.Zero, IntPtr.Zero);   // WM_APP + 1
+                        PostMessage(hinterm, Nachrichtenfenster.WmZeigen, IntPtr.Zero, IntPtr.Zero);
                     }
                     // If the window does not exist yet, the second start still exits without
                     // waking anything.
