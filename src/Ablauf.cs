@@ -142,7 +142,7 @@ namespace Textkorrektur
             hinweis.Arbeit(uebersetzen ? "Übersetze …" : "Prüfe …", Logik.Anriss(teile.Kern, 90), Abbrechen);
             Korrektur korrektur;
             string regeln = uebersetzen ? Logik.UebersetzenRegeln(einst.Zielsprache) : einst.Regeln;
-            string achse = uebersetzen ? "Übersetzung" : "Prüfung";
+            string vorgang = uebersetzen ? "Übersetzung" : "Prüfung";
             try
             {
                 korrektur = await Dienst.Pruefen(ki, einst.Adresse(), schluessel, einst.Modell, regeln, teile.Kern, abbruch.Token);
@@ -154,8 +154,8 @@ namespace Textkorrektur
             }
             catch (KorrekturFehler ex)
             {
-                Protokoll.Fehler(einst.Ordner, achse + " fehlgeschlagen (" + ki.Kennung + "/" + einst.Modell + "): " + ex.Message);
-                hinweis.Zeigen(HinweisArt.Fehler, achse + " fehlgeschlagen", ex.Message);
+                Protokoll.Fehler(einst.Ordner, vorgang + " fehlgeschlagen (" + ki.Kennung + "/" + einst.Modell + "): " + ex.Message);
+                hinweis.Zeigen(HinweisArt.Fehler, vorgang + " fehlgeschlagen", ex.Message);
                 return Ausgang.Fehler;
             }
             finally { if (abbruch != null) { abbruch.Dispose(); abbruch = null; } }
@@ -169,7 +169,7 @@ namespace Textkorrektur
             LetzteAenderungen = aenderungen;
             Protokoll.Eintrag(einst.Ordner, string.Format("{7}: {0} Zeichen, {1} Änderung(en), {2} ms, {3}/{4} Token, {5}/{6}",
                 teile.Kern.Length, aenderungen.Count, korrektur.Millisekunden, korrektur.EingabeTokens, korrektur.AusgabeTokens,
-                ki.Kennung, einst.Modell, achse));
+                ki.Kennung, einst.Modell, vorgang));
 
             // With no changes nothing is pasted, and the clipboard is already restored.
             if (aenderungen.Count == 0)
@@ -232,7 +232,7 @@ namespace Textkorrektur
             // The backup from the copy step is reused only if the clipboard number still equals
             // the one taken right after restoring; otherwise another program has written since,
             // and a fresh backup keeps that newer content. A null backup always takes a fresh one.
-            Sicherung ich = sicherung != null && Zwischenablage.Nummer() == zurueck ? sicherung : Zwischenablage.Sichern();
+            Sicherung gesichert = sicherung != null && Zwischenablage.Nummer() == zurueck ? sicherung : Zwischenablage.Sichern();
             try
             {
                 EinfuegeDaten daten = new EinfuegeDaten(neu);
@@ -255,7 +255,7 @@ namespace Textkorrektur
             }
             finally
             {
-                if (!Zwischenablage.Zuruecklegen(ich)) Protokoll.Fehler(einst.Ordner, "Zwischenablage nach dem Einsetzen nicht zurückgelegt.");
+                if (!Zwischenablage.Zuruecklegen(gesichert)) Protokoll.Fehler(einst.Ordner, "Zwischenablage nach dem Einsetzen nicht zurückgelegt.");
             }
         }
 

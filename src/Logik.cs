@@ -342,7 +342,7 @@ namespace Textkorrektur
                 // null, so a broken error body never hides the HTTP status.
                 object roh = Json().DeserializeObject(json);
                 Dictionary<string, object> wurzel = (
-                    (roh is object[] und) && und.Length > 0 ? und[0] : roh) as Dictionary<string, object>;
+                    (roh is object[] reihe) && reihe.Length > 0 ? reihe[0] : roh) as Dictionary<string, object>;
                 object fehler = Feld(wurzel, "error");
                 // The lookup order is error.message, then error as a string, then message, then
                 // detail. The first non-empty one wins.
@@ -642,21 +642,21 @@ namespace Textkorrektur
             {
                 // Words are counted as a multiset, ignoring case, so a repeated word in the new
                 // text matches only as often as it occurs in the old one.
-                Dictionary<string, int> vom_alten = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, int> vomAlten = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 foreach (string w in wa)
                 {
                     int n;
-                    vom_alten.TryGetValue(w, out n);
-                    vom_alten[w] = n + 1;
+                    vomAlten.TryGetValue(w, out n);
+                    vomAlten[w] = n + 1;
                 }
                 int gleich = 0;
                 foreach (string w in wb)
                 {
                     int n;
-                    if (vom_alten.TryGetValue(w, out n) && n > 0)
+                    if (vomAlten.TryGetValue(w, out n) && n > 0)
                     {
                         gleich++;
-                        vom_alten[w] = n - 1;
+                        vomAlten[w] = n - 1;
                     }
                 }
                 // Integer test for "shared words fewer than half". For example, 10 words with 4

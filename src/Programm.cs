@@ -80,15 +80,15 @@ namespace Textkorrektur
                 if (!neu)
                 {
                     // Der zweite Start weckt die laufende Kopie und beendet sich.
-                    IntPtr hinterm = FindWindow(null, fensterTitel);
-                    if (hinterm != IntPtr.Zero)
+                    IntPtr kopieFenster = FindWindow(null, fensterTitel);
+                    if (kopieFenster != IntPtr.Zero)
                     {
                         // The new process may set the foreground window right after its own start.
                         // Passing that right on lets the running copy bring its settings to the
                         // front.
-                        GetWindowThreadProcessId(hinterm, out uint kopiePid);
+                        GetWindowThreadProcessId(kopieFenster, out uint kopiePid);
                         AllowSetForegroundWindow(kopiePid);
-                        PostMessage(hinterm, Nachrichtenfenster.WmZeigen, IntPtr.Zero, IntPtr.Zero);
+                        PostMessage(kopieFenster, Nachrichtenfenster.WmZeigen, IntPtr.Zero, IntPtr.Zero);
                     }
                     // If the window does not exist yet, the second start still exits without
                     // waking anything.
