@@ -162,7 +162,7 @@ public static class Dienst
             {
                 // Timeouts are never retried, because each one already waited the full client
                 // timeout. Other network failures get at most two retries.
-                if (versuche >= 2 || antwort.Netz is TimeoutException) throw Dienst.NetzFehler(antwort.Netz, firma);
+                if (versuche >= 2 || antwort.Netz is TimeoutException) throw NetzFehler(antwort.Netz, firma);
                 versuche++;
                 // The wait grows from one to three times WarteMs. With 1000 ms that is 1 s, then 3
                 // s.
@@ -170,8 +170,7 @@ public static class Dienst
                 continue;
             }
             if (antwort.Status == 200) return Auswerten(ki, antwort.Inhalt, uhr, firma);
-            string meldung;
-            meldung = Logik.FehlerMeldung(antwort.Inhalt);
+            string meldung = Logik.FehlerMeldung(antwort.Inhalt);
             if (antwort.Status == 400 || antwort.Status == 422)
             {
                 if (meldung != null)
@@ -196,8 +195,7 @@ public static class Dienst
                     }
                 }
             }
-            bool voruebergehend;
-            voruebergehend = antwort.Status == 408 || antwort.Status == 409 || antwort.Status == 429 || antwort.Status >= 500;
+            bool voruebergehend = antwort.Status == 408 || antwort.Status == 409 || antwort.Status == 429 || antwort.Status >= 500;
             // A transient status is not retried once Logik.KeinGuthaben accepts the message.
             if (voruebergehend && versuche < 2 && !Logik.KeinGuthaben(meldung))
             {
@@ -265,7 +263,7 @@ public static class Dienst
     {
         string firma = Firma(ki, adresse);
         var antwort = await Senden(ki, HttpMethod.Get, ModellAdresse(ki, adresse), schluessel, null, abbruch);
-        if (antwort.Netz != null) throw Dienst.NetzFehler(antwort.Netz, firma);
+        if (antwort.Netz != null) throw NetzFehler(antwort.Netz, firma);
         if (antwort.Status != 200) throw new KorrekturFehler(Logik.FehlerText(firma, antwort.Status, Logik.FehlerMeldung(antwort.Inhalt), null));
         try
         {
