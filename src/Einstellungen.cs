@@ -26,7 +26,7 @@ namespace Textkorrektur
             TasteVk = Tastatur.F7;
             TasteOcrVk = Tastatur.F8;
             TasteUeVk = Tastatur.F9;   // Umschalt+F9 übersetzt
-            TasteUeMod = 0x0004;// Umschalt
+            TasteUeMod = Tastatur.Umschalt;
         }
 
         /// <summary>Die drei Tasten, je als Tastencode und Zusatztasten.</summary>
@@ -153,10 +153,10 @@ namespace Textkorrektur
                 || (e.TasteUeVk == e.TasteOcrVk && e.TasteUeMod == e.TasteOcrMod))
             {
                 // Shift+F9 is restored only if neither other hotkey holds exactly F9 with
-                // modifier 4. Otherwise translation gets a free F-key without modifier.
-                var vorgabe = (Tastatur.F9 != e.TasteVk || 4 != e.TasteMod) && (Tastatur.F9 != e.TasteOcrVk || 4 != e.TasteOcrMod);
+                // Umschalt. Otherwise translation gets a free F-key without modifier.
+                var vorgabe = (Tastatur.F9 != e.TasteVk || Tastatur.Umschalt != e.TasteMod) && (Tastatur.F9 != e.TasteOcrVk || Tastatur.Umschalt != e.TasteOcrMod);
                 e.TasteUeVk = vorgabe ? Tastatur.F9 : FreieTaste(Tastatur.F9, e.TasteVk, e.TasteMod, e.TasteOcrVk, e.TasteOcrMod);
-                e.TasteUeMod = vorgabe ? 4 : 0;
+                e.TasteUeMod = vorgabe ? Tastatur.Umschalt : 0;
             }
             e.Ordner = ordner;
             return e;

@@ -155,7 +155,7 @@ namespace Textkorrektur
             Hinweistext(tasteHinweis, Aussehen.Grau);
 
             Ueberschrift("Übersetzen");
-            Tastenzeile(TasteUe, einst.TasteUeVk, einst.TasteUeMod, Tastatur.F9, 4);
+            Tastenzeile(TasteUe, einst.TasteUeVk, einst.TasteUeMod, Tastatur.F9, Tastatur.Umschalt);
             Hinweistext(ueHinweis, Aussehen.Grau);
 
             // DropDown rather than DropDownList, so a language not in the list can be typed in.

@@ -15,7 +15,7 @@ namespace Textkorrektur
     {
         public const int F7 = 0x76, F8 = 0x77, F9 = 0x78;
 
-        private const int Alt = 1, Strg = 2, Umschalt = 4, Win = 8;
+        public const int Alt = 1, Strg = 2, Umschalt = 4, Win = 8;
         private const int VkUmschalt = 0x10, VkStrg = 0x11, VkAlt = 0x12, VkWinLinks = 0x5B, VkWinRechts = 0x5C;
         /// <summary>Bei Windows unbelegt: gedrückt bei gehaltenem Alt, damit dessen Loslassen kein Menü öffnet.</summary>
         private const int VkUnbelegt = 0xE8;

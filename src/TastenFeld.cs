@@ -50,8 +50,8 @@ namespace Textkorrektur
 
             // Zusatztasten allein ergeben noch keine Taste.
             if (taste == Keys.ShiftKey || taste == Keys.ControlKey || taste == Keys.Menu) return true;
-            int mod = ((keyData & Keys.Alt) != 0 ? 1 : 0) | ((keyData & Keys.Control) != 0 ? 2 : 0)
-                | ((keyData & Keys.Shift) != 0 ? 4 : 0) | (win ? 8 : 0);
+            int mod = ((keyData & Keys.Alt) != 0 ? Tastatur.Alt : 0) | ((keyData & Keys.Control) != 0 ? Tastatur.Strg : 0)
+                | ((keyData & Keys.Shift) != 0 ? Tastatur.Umschalt : 0) | (win ? Tastatur.Win : 0);
             Setzen((int)taste, mod);
             if (Geaendert != null) Geaendert(this, EventArgs.Empty);
             return true;
