@@ -164,9 +164,9 @@ namespace Textkorrektur
                 case 0x08: return "Rücktaste";
                 case 0x09: return "Tab";
                 case 0x0D: return "Eingabe";
-                case 0x10: case 0xA0: case 0xA1: return "Umschalt";
-                case 0x11: case 0xA2: case 0xA3: return "Strg";
-                case 0x12: case 0xA4: case 0xA5: return "Alt";
+                case VkUmschalt: case 0xA0: case 0xA1: return "Umschalt";
+                case VkStrg: case 0xA2: case 0xA3: return "Strg";
+                case VkAlt: case 0xA4: case 0xA5: return "Alt";
                 case 0x13: return "Pause";
                 case 0x1B: return "Esc";
                 case 0x20: return "Leertaste";
@@ -181,7 +181,7 @@ namespace Textkorrektur
                 case 0x2C: return "Druck";
                 case 0x2D: return "Einfg";
                 case 0x2E: return "Entf";
-                case 0x5B: case 0x5C: return "Win";
+                case VkWinLinks: case VkWinRechts: return "Win";
                 default: return "Taste " + vk.ToString("X2");
             }
         }
